@@ -258,6 +258,22 @@ class LatchComBridge32
     private static readonly HashSet<int> DirtyHostedOids = new HashSet<int>();
 
     /// <summary>
+    /// Hosts the ActiveX control whose CLSID string it is given. OcxInstance is the control's
+    /// instance once the handle exists, or null when the control could not be created.
+    /// </summary>
+    private class DynAxHost : AxHost
+    {
+        public DynAxHost(string clsid) : base(clsid)
+        {
+        }
+
+        public object OcxInstance
+        {
+            get { return GetOcx(); }
+        }
+    }
+
+    /// <summary>
     /// The single control cached across PREVIEW commands, with the signature of the state it holds.
     /// </summary>
     private static Form s_pvForm = null;
@@ -2194,6 +2210,45 @@ class LatchComBridge32
         [PreserveSig]
         int Draw(uint dwDrawAspect, int lindex, IntPtr pvAspect, IntPtr ptd, IntPtr hdcTargetDev,
             IntPtr hdcDraw, ref RECT lprcBounds, IntPtr lprcWBounds, IntPtr pfnContinue, IntPtr dwContinue);
+    }
+
+    /// <summary>
+    /// Lies over the AxHost of a control whose UserControl window does not paint while its form is
+    /// hidden, and shows the control by asking it to draw itself with IViewObject.Draw (content
+    /// aspect, whole object) into this surface, at the surface's size, on every paint. It holds
+    /// the instance and the AxHost it covers, so they live as long as the surface does, and brings
+    /// the UserControl window's own pending paint up to date before each draw.
+    /// </summary>
+    private class ViewObjectSurface : Control
+    {
+        private readonly IViewObject viewObject;
+        private readonly object ocx;
+        private readonly AxHost coveredHost;
+        private readonly IntPtr userControlHwnd;
+
+        public ViewObjectSurface(IViewObject viewObj, object obj, AxHost host, IntPtr hUserControl)
+        {
+            viewObject = viewObj;
+            ocx = obj;
+            coveredHost = host;
+            userControlHwnd = hUserControl;
+            SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.ResizeRedraw, true);
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            UpdateWindow(userControlHwnd);
+            RECT rc = new RECT { left = 0, top = 0, right = ClientSize.Width, bottom = ClientSize.Height };
+            IntPtr hdc = e.Graphics.GetHdc();
+            try
+            {
+                viewObject.Draw(1, -1, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, hdc, ref rc, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+            }
+            finally
+            {
+                e.Graphics.ReleaseHdc(hdc);
+            }
+        }
     }
 
     private static byte[] DecodeStateArg(string arg)
