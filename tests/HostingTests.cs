@@ -52,18 +52,25 @@ public class HostingTests
     public void RegisterLatchWritesTheKeysAndUnregisterRemovesThem()
     {
         string home = Directory.CreateTempSubdirectory("latchhome").FullName;
-        string classes = Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "classes");
-        var reg = RunMode(home, "--register-latch", Lib("liblatchcontrol.so"));
-        Assert.Equal(0, reg.Code);
-        Assert.Contains("LatchStub.Control", reg.Output);
-        string progIdValue = File.ReadAllText(Path.Combine(classes, "latchstub.control", "clsid", "values.xml"));
-        Assert.Contains("{CB578345-1D90-4BD1-B0B3-3C1A9C86F142}", progIdValue);
-        string inproc = File.ReadAllText(Path.Combine(classes, "clsid", "{cb578345-1d90-4bd1-b0b3-3c1a9c86f142}", "inprocserver32", "values.xml"));
-        Assert.Contains(Lib("liblatchcontrol.so"), inproc);
-        Assert.Equal(0, RunMode(home, "--unregister-latch", Lib("liblatchcontrol.so")).Code);
-        Assert.False(Directory.Exists(Path.Combine(classes, "latchstub.control")));
-        Assert.False(Directory.Exists(Path.Combine(classes, "clsid", "{cb578345-1d90-4bd1-b0b3-3c1a9c86f142}")));
-        Assert.Equal(1, RunMode(home, "--register-latch", Lib("libwin32.so")).Code);
+        try
+        {
+            string classes = Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "classes");
+            var reg = RunMode(home, "--register-latch", Lib("liblatchcontrol.so"));
+            Assert.Equal(0, reg.Code);
+            Assert.Contains("LatchStub.Control", reg.Output);
+            string progIdValue = File.ReadAllText(Path.Combine(classes, "latchstub.control", "clsid", "values.xml"));
+            Assert.Contains("{CB578345-1D90-4BD1-B0B3-3C1A9C86F142}", progIdValue);
+            string inproc = File.ReadAllText(Path.Combine(classes, "clsid", "{cb578345-1d90-4bd1-b0b3-3c1a9c86f142}", "inprocserver32", "values.xml"));
+            Assert.Contains(Lib("liblatchcontrol.so"), inproc);
+            Assert.Equal(0, RunMode(home, "--unregister-latch", Lib("liblatchcontrol.so")).Code);
+            Assert.False(Directory.Exists(Path.Combine(classes, "latchstub.control")));
+            Assert.False(Directory.Exists(Path.Combine(classes, "clsid", "{cb578345-1d90-4bd1-b0b3-3c1a9c86f142}")));
+            Assert.Equal(1, RunMode(home, "--register-latch", Lib("libwin32.so")).Code);
+        }
+        finally
+        {
+            Directory.Delete(home, true);
+        }
     }
 
     [Fact]

@@ -30,7 +30,6 @@ namespace LatchStub
     [ComSourceInterfaces(typeof(ILatchStubEvents))]
     public class LatchStubControl : IConnectionPointContainer
     {
-        private const uint WM_TIMER = 0x0113;
         private delegate void TimerProc(IntPtr hwnd, uint message, IntPtr idEvent, uint time);
 
         [DllImport("user32.dll")]
