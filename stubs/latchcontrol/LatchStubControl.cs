@@ -64,7 +64,7 @@ namespace LatchStub
             set
             {
                 caption = value ?? "";
-                Fire("Changed", 1, "Caption", caption);
+                Fire("Changed", "Caption", caption);
             }
         }
 
@@ -74,7 +74,7 @@ namespace LatchStub
             set
             {
                 this.value = value;
-                Fire("Changed", 1, "Value", value);
+                Fire("Changed", "Value", value);
             }
         }
 
@@ -129,20 +129,24 @@ namespace LatchStub
             if (commits.Count == 0)
                 return;
             object[] args = { commits.Dequeue() };
-            Fire("BeforeCommit", 2, args);
+            Fire("BeforeCommit", args);
             Caption = (string)args[0];
         }
 
         /// <summary>
-        /// Fires to the Latch event hook, when one is set, and to each sink of the connection
-        /// point. A ByRef argument (BeforeCommit's) comes back in args from a sink.
+        /// Fires the ILatchStubEvents member of that name to the Latch event hook, when one is
+        /// set, and to each sink of the connection point. Its ByRef arguments come back in args
+        /// from a sink.
         /// </summary>
-        private void Fire(string name, int dispId, params object[] args)
+        private void Fire(string name, params object[] args)
         {
             if (Hook != null)
                 FireToHook(name, args);
+            MethodInfo ev = typeof(ILatchStubEvents).GetMethod(name);
+            int dispId = ev.GetCustomAttribute<DispIdAttribute>().Value;
+            bool[] byRef = ev.GetParameters().Select(p => p.ParameterType.IsByRef).ToArray();
             foreach (object sink in eventPoint.Sinks.Values.ToArray())
-                FireToSink(sink, dispId, args, dispId == 2);
+                FireToSink(sink, dispId, args, byRef);
         }
 
         /// <summary>Entries of 16 bytes: a type tag at 0 and the value at 8.</summary>
@@ -200,11 +204,11 @@ namespace LatchStub
 
         /// <summary>
         /// Calls the sink's Invoke through its interface whose IID is IDispatch's. The DISPPARAMS
-        /// holds VARIANTs with a 16-byte stride, last argument first; with lastByRef the last
-        /// argument is a VT_BYREF|VT_BSTR whose pointer at offset 8 names a BSTR slot, read back
-        /// into args after the call.
+        /// holds VARIANTs with a 16-byte stride, last argument first. A ByRef argument, text here,
+        /// is a VT_BYREF|VT_BSTR whose pointer at offset 8 names a BSTR slot, read back into args
+        /// after the call.
         /// </summary>
-        private static void FireToSink(object sink, int dispId, object[] args, bool lastByRef)
+        private static void FireToSink(object sink, int dispId, object[] args, bool[] byRef)
         {
             Type dispType = sink.GetType().GetInterfaces().FirstOrDefault(t => t.GUID == IDispatchIid);
             if (dispType == null)
@@ -213,15 +217,18 @@ namespace LatchStub
             // Mono writes a whole VARIANT of its own size (24 bytes here), so the slots are filled
             // from the first up and the block has room past the last one.
             IntPtr rgvarg = Marshal.AllocHGlobal(16 * n + 16);
-            IntPtr byRefSlot = Marshal.AllocHGlobal(IntPtr.Size);
+            for (int k = 0; k < 16 * n + 16; k += 8)
+                Marshal.WriteInt64(rgvarg, k, 0);
+            IntPtr byRefSlots = Marshal.AllocHGlobal(IntPtr.Size * Math.Max(1, n));
             try
             {
                 for (int slot = 0; slot < n; slot++)
                 {
                     int i = n - 1 - slot;
                     IntPtr v = IntPtr.Add(rgvarg, slot * 16);
-                    if (lastByRef && i == n - 1)
+                    if (byRef[i])
                     {
+                        IntPtr byRefSlot = IntPtr.Add(byRefSlots, i * IntPtr.Size);
                         Marshal.WriteIntPtr(byRefSlot, Marshal.StringToBSTR((string)args[i]));
                         Marshal.WriteInt64(v, 0, 0);
                         Marshal.WriteInt16(v, 0, 0x4008);
@@ -236,8 +243,11 @@ namespace LatchStub
                 Guid riid = Guid.Empty;
                 object[] invokeArgs = { dispId, riid, 0u, (ushort)1, dp, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero };
                 dispType.GetMethod("Invoke").Invoke(sink, invokeArgs);
-                if (lastByRef)
-                    args[n - 1] = Marshal.PtrToStringBSTR(Marshal.ReadIntPtr(byRefSlot));
+                for (int i = 0; i < n; i++)
+                {
+                    if (byRef[i])
+                        args[i] = Marshal.PtrToStringBSTR(Marshal.ReadIntPtr(byRefSlots, i * IntPtr.Size));
+                }
             }
             finally
             {
@@ -246,10 +256,10 @@ namespace LatchStub
                     IntPtr v = IntPtr.Add(rgvarg, slot * 16);
                     if (Marshal.ReadInt16(v) == 8)
                         Marshal.FreeBSTR(Marshal.ReadIntPtr(v, 8));
+                    else if (Marshal.ReadInt16(v) == 0x4008)
+                        Marshal.FreeBSTR(Marshal.ReadIntPtr(Marshal.ReadIntPtr(v, 8)));
                 }
-                if (lastByRef)
-                    Marshal.FreeBSTR(Marshal.ReadIntPtr(byRefSlot));
-                Marshal.FreeHGlobal(byRefSlot);
+                Marshal.FreeHGlobal(byRefSlots);
                 Marshal.FreeHGlobal(rgvarg);
             }
         }
