@@ -371,9 +371,20 @@ namespace LatchStub
             return typeof(Exports).Assembly.GetTypes().Where(t => t.GetCustomAttribute<ProgIdAttribute>() != null);
         }
 
+        private static string ProgIdOf(Type t)
+        {
+            return t.GetCustomAttribute<ProgIdAttribute>().Value;
+        }
+
+        /// <summary>The braced, upper-case CLSID text that the registry keys carry.</summary>
+        private static string ClsidOf(Type t)
+        {
+            return t.GUID.ToString("B").ToUpperInvariant();
+        }
+
         public static IntPtr CreateInstance(string progId)
         {
-            Type t = Classes().FirstOrDefault(c => string.Equals(c.GetCustomAttribute<ProgIdAttribute>().Value, progId, StringComparison.OrdinalIgnoreCase));
+            Type t = Classes().FirstOrDefault(c => string.Equals(ProgIdOf(c), progId, StringComparison.OrdinalIgnoreCase));
             return t == null ? IntPtr.Zero : Marshal.GetIUnknownForObject(Activator.CreateInstance(t));
         }
 
@@ -425,8 +436,8 @@ namespace LatchStub
                 var events = t.GetCustomAttribute<ComSourceInterfacesAttribute>().Value.Split('\0')
                     .Where(s => s.Length > 0).SelectMany(s => t.Assembly.GetType(s).GetMethods());
                 json.Append(firstClass ? "" : ",")
-                    .Append("{\"progId\":").Append(Quote(t.GetCustomAttribute<ProgIdAttribute>().Value))
-                    .Append(",\"clsid\":").Append(Quote(t.GUID.ToString("B").ToUpperInvariant()))
+                    .Append("{\"progId\":").Append(Quote(ProgIdOf(t)))
+                    .Append(",\"clsid\":").Append(Quote(ClsidOf(t)))
                     .Append(",\"properties\":").Append(Names(t.GetProperties(own).Select(p => p.Name)))
                     .Append(",\"methods\":").Append(Names(t.GetMethods(own).Where(m => !m.IsSpecialName).Select(m => m.Name)))
                     .Append(",\"events\":").Append(Names(events.Select(m => m.Name)))
@@ -461,10 +472,9 @@ namespace LatchStub
             {
                 foreach (Type t in Classes())
                 {
-                    string clsid = t.GUID.ToString("B").ToUpperInvariant();
-                    using (RegistryKey k = Registry.CurrentUser.CreateSubKey("Software\\Classes\\" + t.GetCustomAttribute<ProgIdAttribute>().Value + "\\CLSID"))
-                        k.SetValue("", clsid);
-                    using (RegistryKey k = Registry.CurrentUser.CreateSubKey("Software\\Classes\\CLSID\\" + clsid + "\\InprocServer32"))
+                    using (RegistryKey k = Registry.CurrentUser.CreateSubKey("Software\\Classes\\" + ProgIdOf(t) + "\\CLSID"))
+                        k.SetValue("", ClsidOf(t));
+                    using (RegistryKey k = Registry.CurrentUser.CreateSubKey("Software\\Classes\\CLSID\\" + ClsidOf(t) + "\\InprocServer32"))
                         k.SetValue("", dllPath);
                 }
                 return 0;
@@ -482,8 +492,8 @@ namespace LatchStub
             {
                 foreach (Type t in Classes())
                 {
-                    Registry.CurrentUser.DeleteSubKeyTree("Software\\Classes\\" + t.GetCustomAttribute<ProgIdAttribute>().Value, false);
-                    Registry.CurrentUser.DeleteSubKeyTree("Software\\Classes\\CLSID\\" + t.GUID.ToString("B").ToUpperInvariant(), false);
+                    Registry.CurrentUser.DeleteSubKeyTree("Software\\Classes\\" + ProgIdOf(t), false);
+                    Registry.CurrentUser.DeleteSubKeyTree("Software\\Classes\\CLSID\\" + ClsidOf(t), false);
                 }
                 return 0;
             }

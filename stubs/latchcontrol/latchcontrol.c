@@ -74,15 +74,19 @@ const char *LatchGetTypeLibJson(void)
     return unbox_pointer(call_exports("GetTypeLibJson", 0, NULL));
 }
 
+/* The HRESULT that an Exports call answered; E_FAIL when the call failed. */
+static int32_t unbox_hresult(void *boxed)
+{
+    return boxed ? *(int32_t *)mono_object_unbox(boxed) : (int32_t)0x80004005;
+}
+
 int32_t DllRegisterServer(void)
 {
     void *args[] = { mono_string_new(mono_domain_get(), own_path()) };
-    void *hr = call_exports("RegisterServer", 1, args);
-    return hr ? *(int32_t *)mono_object_unbox(hr) : (int32_t)0x80004005;
+    return unbox_hresult(call_exports("RegisterServer", 1, args));
 }
 
 int32_t DllUnregisterServer(void)
 {
-    void *hr = call_exports("UnregisterServer", 0, NULL);
-    return hr ? *(int32_t *)mono_object_unbox(hr) : (int32_t)0x80004005;
+    return unbox_hresult(call_exports("UnregisterServer", 0, NULL));
 }
