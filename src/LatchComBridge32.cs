@@ -1896,7 +1896,8 @@ class LatchComBridge32
     /// type tag at offset 0 and the value at offset 8. Tags: 1 Int64, 2 double, 3 pointer to UTF-8
     /// text, 4 bool byte, 8 pointer to a block with a data pointer at 0 and a 32-bit length at 4
     /// (32-bit pointers). Other tags go out as "N:". These events always carry id 0: they are only
-    /// queued, never answered inline, so ByRef changes cannot flow back.
+    /// queued, never answered inline, so ByRef changes cannot flow back. The host window set by
+    /// SET_NOTIFY_HWND is told that events wait.
     /// </summary>
     private static void NativeOcxCallback(int oid, IntPtr eventNamePtr, int argc, IntPtr argvPtr)
     {
@@ -1963,6 +1964,7 @@ class LatchComBridge32
         }
 
         PendingEvents.Enqueue(line.ToString());
+        NotifyHostEventReady();
     }
 
     /// <summary>

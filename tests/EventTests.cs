@@ -87,12 +87,14 @@ public class EventTests
         }
     }
 
-    [Fact]
-    public void SetNotifyHwndPostsToTheHostWindowOncePerPoll()
+    [Theory]
+    [InlineData("liblatchcontrol_cp.so")]
+    [InlineData("liblatchcontrol.so")]
+    public void SetNotifyHwndPostsToTheHostWindowOncePerPoll(string library)
     {
         using (var b = new BridgeProcess())
         {
-            int oid = b.CreateStub("liblatchcontrol_cp.so");
+            int oid = b.CreateStub(library);
             b.Send("ADVISE\t" + oid);
             Assert.Equal("OK", b.Send("SET_NOTIFY_HWND\t4242"));
             b.Put(oid, "Caption", "S:" + B64("a"));
