@@ -194,11 +194,18 @@ namespace LatchStub
 
         private static IntPtr Utf8(string s, List<IntPtr> owned)
         {
+            IntPtr p = Utf8(s);
+            owned.Add(p);
+            return p;
+        }
+
+        /// <summary>The text as NUL-terminated UTF-8 in a new HGlobal block.</summary>
+        internal static IntPtr Utf8(string s)
+        {
             byte[] b = Encoding.UTF8.GetBytes(s ?? "");
             IntPtr p = Marshal.AllocHGlobal(b.Length + 1);
             Marshal.Copy(b, 0, p, b.Length);
             Marshal.WriteByte(p, b.Length, 0);
-            owned.Add(p);
             return p;
         }
 
@@ -445,10 +452,7 @@ namespace LatchStub
                 firstClass = false;
             }
             json.Append("]}");
-            byte[] b = Encoding.UTF8.GetBytes(json.ToString());
-            typeLibJson = Marshal.AllocHGlobal(b.Length + 1);
-            Marshal.Copy(b, 0, typeLibJson, b.Length);
-            Marshal.WriteByte(typeLibJson, b.Length, 0);
+            typeLibJson = LatchStubControl.Utf8(json.ToString());
             return typeLibJson;
         }
 
