@@ -2364,7 +2364,8 @@ class LatchComBridge32
     {
         // Format: "LBPB", an Int32 count, then for each entry a BinaryWriter string (7-bit length
         // prefix, UTF-8) for the name, a one-byte tag and the value. Tags: 1 bool, 2 Int16, 3
-        // Int32, 4 Int64, 5 float, 6 double, 7 string, 8 Int32 length plus bytes, 9 byte. Example:
+        // Int32, 4 Int64, 5 float, 6 double, 7 string, 8 Int32 length plus bytes, 9 byte. An
+        // unsigned value too large for its signed tag takes the next wider one. Example:
         // one entry Caption="Hi" is 'LBPB' 01 00 00 00, 07 "Caption", 07, 02 "Hi".
         if (obj == null) return null;
         try
@@ -2398,9 +2399,9 @@ class LatchComBridge32
                             bw.Write(kv.Key);
                             object v = kv.Value;
                             if (v is bool) { bw.Write((byte)1); bw.Write((bool)v); }
-                            else if (v is short || v is ushort) { bw.Write((byte)2); bw.Write(Convert.ToInt16(v)); }
-                            else if (v is int || v is uint) { bw.Write((byte)3); bw.Write(Convert.ToInt32(v)); }
-                            else if (v is long) { bw.Write((byte)4); bw.Write((long)v); }
+                            else if (v is short || v is ushort && (ushort)v <= short.MaxValue) { bw.Write((byte)2); bw.Write(Convert.ToInt16(v)); }
+                            else if (v is int || v is ushort || v is uint && (uint)v <= int.MaxValue) { bw.Write((byte)3); bw.Write(Convert.ToInt32(v)); }
+                            else if (v is long || v is uint) { bw.Write((byte)4); bw.Write(Convert.ToInt64(v)); }
                             else if (v is float) { bw.Write((byte)5); bw.Write((float)v); }
                             else if (v is double) { bw.Write((byte)6); bw.Write((double)v); }
                             else if (v is string) { bw.Write((byte)7); bw.Write((string)v); }
