@@ -870,14 +870,21 @@ class LatchComBridge32
         IntPtr hMod = LoadLibraryExW(dllPath, IntPtr.Zero, 0x00000008);
         if (hMod == IntPtr.Zero)
             return false;
+        // A library without the export, or whose export gives no object, is freed again.
         IntPtr pInst = GetProcAddress(hMod, "LatchCreateComInstance");
         if (pInst == IntPtr.Zero)
+        {
+            FreeLibrary(hMod);
             return false;
+        }
         var inst = (LatchCreateComInstanceDelegate)Marshal.GetDelegateForFunctionPointer(pInst, typeof(LatchCreateComInstanceDelegate));
         // The export takes an ANSI string, and null becomes "".
         IntPtr p = inst(target ?? "");
         if (p == IntPtr.Zero)
+        {
+            FreeLibrary(hMod);
             return false;
+        }
         outObj = Marshal.GetObjectForIUnknown(p);
         outRawPtr = p;
         outMod = hMod;
@@ -2702,7 +2709,13 @@ class LatchComBridge32
                     try
                     {
                         hostForm = CreateHostedAxForm(clsid, 160, 120, out obj);
-                        // The form is kept hidden, and HOST_EMBED later returns its handle.
+                        // The form is kept hidden, and HOST_EMBED later returns its handle. A form
+                        // whose AxHost gave no instance is disposed.
+                        if (obj == null && hostForm != null)
+                        {
+                            try { hostForm.Dispose(); } catch { }
+                            hostForm = null;
+                        }
                         if (hostForm != null && !hostForm.IsDisposed)
                             Win32ShowWindow(hostForm.Handle, SW_HIDE);
                     }
@@ -2991,6 +3004,15 @@ class LatchComBridge32
                     }
                     catch { }
                 }
+                // The raw reference from a Latch DLL is released. Its module stays loaded, as
+                // objects that the control handed out may still run its code.
+                IntPtr rawRel;
+                if (NativeLatchDispatchPtrs.TryGetValue(oid, out rawRel))
+                {
+                    NativeLatchDispatchPtrs.Remove(oid);
+                    Marshal.Release(rawRel);
+                }
+                NativeLatchModules.Remove(oid);
                 Console.WriteLine("OK");
             }
             else if (cmd == "CREATE_HOSTED" && parts.Length >= 7)
@@ -3025,9 +3047,17 @@ class LatchComBridge32
                                 out rawPtrHosted, out modHosted);
                     }
                     // A Latch object without a window, when the LatchCreateControlWindow export is
-                    // missing, is replaced by the AxHost instance.
+                    // missing, is released and replaced by the AxHost instance.
                     if (obj == null || hostForm == null)
                     {
+                        if (rawPtrHosted != IntPtr.Zero)
+                        {
+                            try { if (Marshal.IsComObject(obj)) Marshal.ReleaseComObject(obj); } catch { }
+                            Marshal.Release(rawPtrHosted);
+                            obj = null;
+                            rawPtrHosted = IntPtr.Zero;
+                            modHosted = IntPtr.Zero;
+                        }
                         Guid clsid = Guid.Empty;
                         if (!Guid.TryParse(progId, out clsid))
                         {
