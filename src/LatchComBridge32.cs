@@ -1544,13 +1544,13 @@ class LatchComBridge32
             hostForm.CreateControl();
             dynHost.CreateControl();
 
-            IntPtr hFrm0 = hostForm.Handle;
-            IntPtr hAx0 = dynHost.Handle;
-            MakeGhostParkingWindow(hFrm0);
-            Win32ShowWindow(hFrm0, 4);
+            IntPtr hFrm = hostForm.Handle;
+            IntPtr hAx = dynHost.Handle;
+            MakeGhostParkingWindow(hFrm);
+            Win32ShowWindow(hFrm, 4);
             // Applied again after showing, so the shown window ends with these styles and the
             // bottom z-order.
-            MakeGhostParkingWindow(hFrm0);
+            MakeGhostParkingWindow(hFrm);
             Application.DoEvents();
 
             object obj = dynHost.OcxInstance;
@@ -1565,9 +1565,9 @@ class LatchComBridge32
                 RefreshControlVisual(obj, 0);
             }
 
-            UpdateWindow(hFrm0);
-            if (hAx0 != IntPtr.Zero)
-                UpdateWindow(hAx0);
+            UpdateWindow(hFrm);
+            if (hAx != IntPtr.Zero)
+                UpdateWindow(hAx);
             Application.DoEvents();
             // Two message passes 50 ms apart let the control paint before the capture.
             Thread.Sleep(50);
@@ -1625,20 +1625,20 @@ class LatchComBridge32
                         }
                     }
                 }
-                if (!printed && hAx0 != IntPtr.Zero)
+                if (!printed && hAx != IntPtr.Zero)
                 {
                     FillRect(memDC, ref rc, magBrush);
-                    printed = PrintWindow(hAx0, memDC, 0) && previewLooksControl();
+                    printed = PrintWindow(hAx, memDC, 0) && previewLooksControl();
                 }
                 if (!printed)
                 {
                     FillRect(memDC, ref rc, magBrush);
-                    printed = PrintWindow(hFrm0, memDC, 0) && previewLooksControl();
+                    printed = PrintWindow(hFrm, memDC, 0) && previewLooksControl();
                 }
                 if (!printed)
                 {
                     FillRect(memDC, ref rc, magBrush);
-                    printed = PrintWindow(hFrm0, memDC, 2) && previewLooksControl();
+                    printed = PrintWindow(hFrm, memDC, 2) && previewLooksControl();
                 }
                 DeleteObject(whiteBrush);
                 DeleteObject(magBrush);
@@ -2689,7 +2689,7 @@ class LatchComBridge32
                     return true;
                 }
 
-                bool ocxArchOk2020 = false;
+                bool isActiveXControl = false;
                 if (clsid != Guid.Empty)
                 {
                     try
@@ -2698,13 +2698,13 @@ class LatchComBridge32
                         // hosted in an AxHost. Other classes are created by CreateInstance.
                         using (RegistryKey ctl = Registry.ClassesRoot.OpenSubKey("CLSID\\{" + clsid.ToString() + "}\\Control"))
                         {
-                            if (ctl != null) ocxArchOk2020 = true;
+                            if (ctl != null) isActiveXControl = true;
                         }
                     }
                     catch { }
                 }
 
-                if (ocxArchOk2020)
+                if (isActiveXControl)
                 {
                     try
                     {
@@ -2730,9 +2730,9 @@ class LatchComBridge32
 
                 if (obj == null)
                 {
-                    string dllPath2 = TryFindLatchDllFromRegistry(target);
-                    if (!string.IsNullOrEmpty(dllPath2))
-                        TryCreateLatchComObject(dllPath2, target, false, 160, 120, out hostForm, out obj,
+                    string dllPathRegAgain = TryFindLatchDllFromRegistry(target);
+                    if (!string.IsNullOrEmpty(dllPathRegAgain))
+                        TryCreateLatchComObject(dllPathRegAgain, target, false, 160, 120, out hostForm, out obj,
                             out rawPtrLatch, out modLatch);
                 }
 
@@ -2817,8 +2817,8 @@ class LatchComBridge32
                 try
                 {
                     MSG msgLoop;
-                    int keepMsgPumpPoll = 0;
-                    while (WaitingPollEvents && keepMsgPumpPoll++ < 256 && PeekMessage(out msgLoop, IntPtr.Zero, 0, 0, 1))
+                    int pollPump = 0;
+                    while (WaitingPollEvents && pollPump++ < 256 && PeekMessage(out msgLoop, IntPtr.Zero, 0, 0, 1))
                     {
                         TranslateMessage(ref msgLoop);
                         DispatchMessage(ref msgLoop);
@@ -2981,13 +2981,13 @@ class LatchComBridge32
                 }
                 else
                 {
-                    IntPtr ohWOn;
-                    if (HostedHwnds.TryGetValue(oid, out ohWOn))
+                    IntPtr hostedHwnd;
+                    if (HostedHwnds.TryGetValue(oid, out hostedHwnd))
                     {
                         HostedHwnds.Remove(oid);
-                        if (ohWOn != IntPtr.Zero)
+                        if (hostedHwnd != IntPtr.Zero)
                         {
-                            try { DestroyWindow(ohWOn); } catch { }
+                            try { DestroyWindow(hostedHwnd); } catch { }
                         }
                     }
                 }
@@ -3118,10 +3118,10 @@ class LatchComBridge32
                         if (sd != null && sd.Length > 0)
                         {
                             ObjectStates[oid] = sd;
-                            object sosObj;
-                            if (Objects.TryGetValue(oid, out sosObj) && sosObj != null)
+                            object stateObj;
+                            if (Objects.TryGetValue(oid, out stateObj) && stateObj != null)
                             {
-                                LoadPersistStateBytes(sosObj, sd);
+                                LoadPersistStateBytes(stateObj, sd);
                                 DirtyHostedOids.Add(oid);
                             }
                         }
@@ -3397,11 +3397,11 @@ class LatchComBridge32
         {
             try
             {
-                string inLineNt;
-                while ((inLineNt = Console.ReadLine()) != null)
+                string inputLine;
+                while ((inputLine = Console.ReadLine()) != null)
                 {
-                    if (inLineNt.Length == 0) continue;
-                    IncomingCmds.Enqueue(inLineNt);
+                    if (inputLine.Length == 0) continue;
+                    IncomingCmds.Enqueue(inputLine);
                     try { CmdWakeEvent.Set(); } catch { }
                 }
             }
@@ -3448,10 +3448,10 @@ class LatchComBridge32
             {
                 // Con eventos suscritos solo se despachan mensajes enviados y WM_PAINT.
                 PumpPaintAndSentMessagesOnly();
-                MSG notifyLoop2;
+                MSG idleMsg;
                 // Queued input and posted messages are left for POLLEVENTS to dispatch, so their
                 // presence is reported to the host just like queued events.
-                if (!PendingEvents.IsEmpty || PeekMessage(out notifyLoop2, IntPtr.Zero, 0, 0, 0))
+                if (!PendingEvents.IsEmpty || PeekMessage(out idleMsg, IntPtr.Zero, 0, 0, 0))
                     NotifyHostEventReady();
             }
             else if (HostedHwnds.Count > 0)
