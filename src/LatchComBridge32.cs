@@ -1590,13 +1590,13 @@ class LatchComBridge32
                 RECT rc = new RECT { left = 0, top = 0, right = reqW, bottom = reqH };
                 IntPtr magBrush = CreateSolidBrush(0x00FF00FF);
                 // Same grey as the host forms' BackColor.
-                IntPtr whiteBrush = CreateSolidBrush(0x00C8D0D4);
+                IntPtr backBrush = CreateSolidBrush(0x00C8D0D4);
                 int rowStride = ((reqW * 3) + 3) & ~3;
                 int imgSize = rowStride * reqH;
                 byte[] pixels = new byte[imgSize];
 
                 // Same acceptance test as in CapturePreviewBmp.
-                Func<bool> previewLooksControl = delegate ()
+                Func<bool> looksLikeControl = delegate ()
                 {
                     Marshal.Copy(bits, pixels, 0, imgSize);
                     bool chroma = false;
@@ -1617,7 +1617,7 @@ class LatchComBridge32
                     IViewObject viewObj = obj as IViewObject;
                     if (viewObj != null)
                     {
-                        FillRect(memDC, ref rc, whiteBrush);
+                        FillRect(memDC, ref rc, backBrush);
                         if (viewObj.Draw(1, -1, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, memDC, ref rc, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero) == 0)
                         {
                             Marshal.Copy(bits, pixels, 0, imgSize);
@@ -1628,28 +1628,28 @@ class LatchComBridge32
                 if (!printed && hAx != IntPtr.Zero)
                 {
                     FillRect(memDC, ref rc, magBrush);
-                    printed = PrintWindow(hAx, memDC, 0) && previewLooksControl();
+                    printed = PrintWindow(hAx, memDC, 0) && looksLikeControl();
                 }
                 if (!printed)
                 {
                     FillRect(memDC, ref rc, magBrush);
-                    printed = PrintWindow(hFrm, memDC, 0) && previewLooksControl();
+                    printed = PrintWindow(hFrm, memDC, 0) && looksLikeControl();
                 }
                 if (!printed)
                 {
                     FillRect(memDC, ref rc, magBrush);
-                    printed = PrintWindow(hFrm, memDC, 2) && previewLooksControl();
+                    printed = PrintWindow(hFrm, memDC, 2) && looksLikeControl();
                 }
-                DeleteObject(whiteBrush);
+                DeleteObject(backBrush);
                 DeleteObject(magBrush);
 
                 if (printed)
                 {
-                    int bmpFile = 54 + imgSize;
-                    byte[] fileBytes = new byte[bmpFile];
+                    int fileSize = 54 + imgSize;
+                    byte[] fileBytes = new byte[fileSize];
                     fileBytes[0] = (byte)'B';
                     fileBytes[1] = (byte)'M';
-                    BitConverter.GetBytes(bmpFile).CopyTo(fileBytes, 2);
+                    BitConverter.GetBytes(fileSize).CopyTo(fileBytes, 2);
                     BitConverter.GetBytes(54).CopyTo(fileBytes, 10);
                     BitConverter.GetBytes(40).CopyTo(fileBytes, 14);
                     BitConverter.GetBytes(reqW).CopyTo(fileBytes, 18);
@@ -2827,7 +2827,7 @@ class LatchComBridge32
                 finally { InPollEvents = false; }
                 if (!WaitingPollEvents)
                 {
-                    // OnEvent already wrote OK\t1\t<b64>; do not print an empty line.
+                    // The sink already wrote OK\t1\t<b64>; do not print an empty line.
                     MSG doneMsg;
                     if (!PendingEvents.IsEmpty || PeekMessage(out doneMsg, IntPtr.Zero, 0, 0, 0))
                         NotifyHostEventReady();
