@@ -212,9 +212,6 @@ class LatchComBridge32
     [DllImport("user32.dll", EntryPoint = "EnableWindow")]
     private static extern bool Win32EnableWindow(IntPtr hWnd, bool bEnable);
 
-    [DllImport("user32.dll", EntryPoint = "ShowWindow")]
-    private static extern bool Win32ShowWindow(IntPtr hWnd, int nCmdShow);
-
     [DllImport("oleaut32.dll", CharSet = CharSet.Unicode)]
     private static extern int OleCreatePropertyFrame(IntPtr hwndOwner, int x, int y,
         string lpszCaption, uint cObjects,
@@ -1547,7 +1544,7 @@ class LatchComBridge32
             IntPtr hFrm = hostForm.Handle;
             IntPtr hAx = dynHost.Handle;
             MakeGhostParkingWindow(hFrm);
-            Win32ShowWindow(hFrm, 4);
+            ShowWindow(hFrm, SW_SHOWNA);
             // Applied again after showing, so the shown window ends with these styles and the
             // bottom z-order.
             MakeGhostParkingWindow(hFrm);
@@ -1831,7 +1828,7 @@ class LatchComBridge32
             s_pvForm.CreateControl();
             s_pvAx.CreateControl();
             MakeGhostParkingWindow(s_pvForm.Handle);
-            Win32ShowWindow(s_pvForm.Handle, SW_SHOWNA);
+            ShowWindow(s_pvForm.Handle, SW_SHOWNA);
             MakeGhostParkingWindow(s_pvForm.Handle);
             Application.DoEvents();
             s_pvObj = s_pvAx.OcxInstance;
@@ -1882,7 +1879,7 @@ class LatchComBridge32
             SetControlRedrawQuiet(s_pvObj, true);
         }
 
-        Win32ShowWindow(s_pvForm.Handle, SW_SHOWNA);
+        ShowWindow(s_pvForm.Handle, SW_SHOWNA);
         MakeGhostParkingWindow(s_pvForm.Handle);
         RefreshControlVisual(s_pvObj, 0);
         PumpWin32Messages();
@@ -1894,7 +1891,7 @@ class LatchComBridge32
         {
             // The form is hidden again after each capture, even when the capture throws.
             if (s_pvForm != null && !s_pvForm.IsDisposed)
-                Win32ShowWindow(s_pvForm.Handle, SW_HIDE);
+                ShowWindow(s_pvForm.Handle, SW_HIDE);
         }
     }
 
@@ -2165,14 +2162,14 @@ class LatchComBridge32
         MakeHiddenOffscreenParking(fForm.Handle);
         // Shown without activation only while DoEvents lets the control come up; it is hidden
         // again before return.
-        Win32ShowWindow(fForm.Handle, SW_SHOWNA);
+        ShowWindow(fForm.Handle, SW_SHOWNA);
         MakeHiddenOffscreenParking(fForm.Handle);
         Application.DoEvents();
         object fObj = fHost.OcxInstance;
         outObj = fObj;
         if (fObj == null)
         {
-            Win32ShowWindow(fForm.Handle, SW_HIDE);
+            ShowWindow(fForm.Handle, SW_HIDE);
             return fForm;
         }
         IntPtr hThunderUc = IntPtr.Zero;
@@ -2205,7 +2202,7 @@ class LatchComBridge32
         {
             fHost.Dock = DockStyle.Fill;
         }
-        Win32ShowWindow(fForm.Handle, SW_HIDE);
+        ShowWindow(fForm.Handle, SW_HIDE);
         return fForm;
     }
 
@@ -2717,7 +2714,7 @@ class LatchComBridge32
                             hostForm = null;
                         }
                         if (hostForm != null && !hostForm.IsDisposed)
-                            Win32ShowWindow(hostForm.Handle, SW_HIDE);
+                            ShowWindow(hostForm.Handle, SW_HIDE);
                     }
                     catch { obj = null; }
                 }
