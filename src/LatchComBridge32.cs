@@ -694,7 +694,7 @@ class LatchComBridge32
                 int oid = int.Parse(raw, CultureInfo.InvariantCulture);
                 object o;
                 // An unknown or released id becomes null.
-                return Objects.TryGetValue(oid, out o) ? o : (object)null;
+                return Objects.TryGetValue(oid, out o) ? o : null;
             }
             default: return null;
         }
@@ -902,15 +902,12 @@ class LatchComBridge32
                 IntPtr hUc = win(p, f.Handle, 0, 0, w, h);
                 if (hUc != IntPtr.Zero)
                 {
-                    EventHandler onResizeUc = null;
-                    Form fx = f;
                     // Keeps the control window filling the form, at least 1x1, whenever the form
                     // is resized.
-                    onResizeUc = delegate (object s, EventArgs re)
+                    f.Resize += delegate (object s, EventArgs re)
                     {
                         MoveWindow(hUc, 0, 0, Math.Max(1, f.ClientSize.Width), Math.Max(1, f.ClientSize.Height), true);
                     };
-                    fx.Resize += onResizeUc;
                 }
                 Application.DoEvents();
                 hostForm = f;
@@ -3099,7 +3096,7 @@ class LatchComBridge32
                     // Marked so the first main-loop pass refreshes it.
                     DirtyHostedOids.Add(oid);
                     Console.WriteLine("OK\t" + oid.ToString(CultureInfo.InvariantCulture) + "\t"
-                        + ((IntPtr)hHosted).ToInt64().ToString(CultureInfo.InvariantCulture));
+                        + hHosted.ToInt64().ToString(CultureInfo.InvariantCulture));
                 }
             }
             else if (cmd == "LOADSTATE" && parts.Length >= 3)
@@ -3195,7 +3192,6 @@ class LatchComBridge32
                             IntPtr pWin = GetProcAddress(hMod, "LatchCreateControlWindow");
                             if (pWin != IntPtr.Zero)
                             {
-                                EventHandler onResizeUc = null;
                                 {
                                     Form formHost = new Form();
                                     formHost.FormBorderStyle = FormBorderStyle.None;
@@ -3210,14 +3206,11 @@ class LatchComBridge32
                                     IntPtr hUc = embedWin(hDisp, formHost.Handle, 0, 0, w, h);
                                     if (hUc != IntPtr.Zero)
                                     {
-                                        Form fx = formHost;
-                                        if (onResizeUc == null)
-                                            onResizeUc = delegate (object s, EventArgs re)
-                                            {
-                                                MoveWindow(hUc, 0, 0, Math.Max(1, formHost.ClientSize.Width),
-                                                    Math.Max(1, formHost.ClientSize.Height), true);
-                                            };
-                                        fx.Resize += onResizeUc;
+                                        formHost.Resize += delegate (object s, EventArgs re)
+                                        {
+                                            MoveWindow(hUc, 0, 0, Math.Max(1, formHost.ClientSize.Width),
+                                                Math.Max(1, formHost.ClientSize.Height), true);
+                                        };
                                     }
                                     Application.DoEvents();
                                     HostedHwnds[oid] = formHost.Handle;
@@ -3317,7 +3310,7 @@ class LatchComBridge32
                                     Marshal.ReleaseComObject(obj);
                             }
                             catch { }
-                            Console.WriteLine("OK\t" + ((IntPtr)newHwnd).ToInt64().ToString(CultureInfo.InvariantCulture));
+                            Console.WriteLine("OK\t" + newHwnd.ToInt64().ToString(CultureInfo.InvariantCulture));
                         }
                     }
                 }
