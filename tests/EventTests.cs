@@ -3,7 +3,7 @@ using System.Threading;
 using Xunit;
 using static BridgeProcess;
 
-/// <summary>Jobs 5 and 6: ADVISE, POLLEVENTS, inline events with EVENTDONE, SET_NOTIFY_HWND.</summary>
+/// <summary>Events: ADVISE, POLLEVENTS, inline events with EVENTDONE, SET_NOTIFY_HWND.</summary>
 public class EventTests
 {
     [Fact]

@@ -3,7 +3,7 @@ using Xunit;
 using static BridgeProcess;
 
 /// <summary>
-/// Jobs 7 to 13: hosting, state, FLUSH_UI, previews, property pages and the Latch command-line
+/// Hosting, state, FLUSH_UI, previews, property pages and the Latch command-line
 /// modes. ActiveX hosting and COM activation stop at Mono's limits (README), cleanly.
 /// </summary>
 public class HostingTests

@@ -2,7 +2,7 @@ using System.Threading;
 using Xunit;
 using static BridgeProcess;
 
-/// <summary>Job 1: the start, the command loop and its answers to commands without an object.</summary>
+/// <summary>The start, the command loop and its answers to commands without an object.</summary>
 public class LoopTests
 {
     [Fact]

@@ -1,7 +1,7 @@
 using Xunit;
 using static BridgeProcess;
 
-/// <summary>Jobs 2 to 4 on the stand-in Latch control: CREATE, GETID, INVOKE and RELEASE.</summary>
+/// <summary>The stand-in Latch control: CREATE, GETID, INVOKE and RELEASE.</summary>
 public class ObjectTests
 {
     [Fact]
